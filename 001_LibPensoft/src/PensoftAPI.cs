@@ -540,10 +540,11 @@ namespace LibPensoft
                 keyRegRoot = Registry.LocalMachine.OpenSubKey(_pPensoftExRegRootHKLM);
                 string[] subKeys = keyRegRoot.GetSubKeyNames();
                 if (subKeys != null) {
-                    // Only keys whose names start with SaveFile are checked. The first one whose
-                    // CommandID matches wins, so later duplicates are never reached.
+                    // Only keys whose names start with SaveFile, in any case as registry key names
+                    // are, are checked. The first one whose CommandID matches wins, so later
+                    // duplicates are never reached.
                     foreach (string subKeyNameCandidate in subKeys) {
-                        if (subKeyNameCandidate.StartsWith("SaveFile")) {
+                        if (subKeyNameCandidate.StartsWith("SaveFile", StringComparison.OrdinalIgnoreCase)) {
                             try {
                                 keySaveFile = keyRegRoot.OpenSubKey(subKeyNameCandidate);
                                 if (GetCustomSaveButtonRegisteredInfo(keySaveFile, commandId, ref info)) {
@@ -816,7 +817,7 @@ namespace LibPensoft
                     return ePensoftControlCommand.eShowHideToolbar;
 
                 case 8:
-                    return ePensoftControlCommand.eScreen;
+                    return ePensoftControlCommand.eSelect;
 
                 case 9:
                     return ePensoftControlCommand.eScreen;

@@ -8,6 +8,8 @@
  *   next             the last window handle given out (taken under flock)
  *   w<hwnd>          "pid parent id visible left top right bottom class"
  *   m<hwnd>.<ns>     one queued message: struct message, then the WM_COPYDATA bytes
+ *   d<hwnd>.<ns>     the message the host took last; removed when it asks for the next one,
+ *                    which is when a sender's SendMessage returns
  * A window whose process has ended counts as gone, as on Windows.
  */
 #include <dirent.h>
@@ -62,12 +64,13 @@ static void window_path(char *path, size_t size, HWND hwnd)
     snprintf(path, size, "%s/w%ld", stub_dir(), (long)hwnd);
 }
 
-static void remove_messages(HWND hwnd)
+/* Removes the files of hwnd whose names start with kind: 'm' queued, 'd' being handled. */
+static void remove_messages(HWND hwnd, char kind)
 {
     char prefix[64], path[4096];
     DIR *d = opendir(stub_dir());
     struct dirent *e;
-    snprintf(prefix, sizeof prefix, "m%ld.", (long)hwnd);
+    snprintf(prefix, sizeof prefix, "%c%ld.", kind, (long)hwnd);
     if (d == NULL)
         return;
     while ((e = readdir(d)) != NULL) {
@@ -100,7 +103,8 @@ static int read_window(HWND hwnd, window *w)
         return 0;
     if (kill(w->pid, 0) != 0 && errno == ESRCH) {
         unlink(path);
-        remove_messages(hwnd);
+        remove_messages(hwnd, 'm');
+        remove_messages(hwnd, 'd');
         return 0;
     }
     return 1;
@@ -108,7 +112,7 @@ static int read_window(HWND hwnd, window *w)
 
 static int write_window(HWND hwnd, const window *w)
 {
-    char path[4096], tmp[4096];
+    char path[4096], tmp[4096 + 16];
     FILE *f;
     window_path(path, sizeof path, hwnd);
     snprintf(tmp, sizeof tmp, "%s.tmp%d", path, (int)getpid());
@@ -217,17 +221,21 @@ int GetWindowRect(HWND hWnd, RECT *lpRect)
     return 1;
 }
 
-/* Only WM_COPYDATA is sent; it waits, bounded, until the window's process has taken it. */
+/* Only WM_COPYDATA is sent; it waits, bounded, until the window's process has handled it. */
 intptr_t SendMessageA(HWND hWnd, uint32_t Msg, intptr_t wParam, COPYDATASTRUCT *lParam)
 {
-    char path[4096];
+    char path[4096], handled[4096];
+    char *name;
     int waited;
     window w;
     if (Msg != WM_COPYDATA || lParam == NULL)
         return 0;
     if (!queue_message(hWnd, Msg, wParam, lParam->dwData, lParam->lpData, lParam->cbData, path, sizeof path))
         return 0;
-    for (waited = 0; waited < SEND_TIMEOUT_MS && access(path, F_OK) == 0; waited += 5) {
+    snprintf(handled, sizeof handled, "%s", path);
+    name = strrchr(handled, '/') + 1;
+    *name = 'd';
+    for (waited = 0; waited < SEND_TIMEOUT_MS && (access(path, F_OK) == 0 || access(handled, F_OK) == 0); waited += 5) {
         if (!read_window(hWnd, &w))
             break;
         usleep(5000);
@@ -292,20 +300,24 @@ int StubDestroyWindow(HWND hWnd)
 {
     char path[4096];
     window_path(path, sizeof path, hWnd);
-    remove_messages(hWnd);
+    remove_messages(hWnd, 'm');
+    remove_messages(hWnd, 'd');
     return unlink(path) == 0;
 }
 
-/* Takes the oldest message of hWnd: returns its data length, or -1 when there is none. */
+/* Ends the handling of the message taken last and takes the oldest queued message of hWnd:
+   returns its data length, or -1 when there is none. */
 int StubReceiveMessage(HWND hWnd, uint32_t *msg, intptr_t *wParam, intptr_t *dwData,
                        void *buffer, int bufferSize)
 {
-    char prefix[64], oldest[256] = "", path[4096];
-    DIR *d = opendir(stub_dir());
+    char prefix[64], oldest[256] = "", path[4096], handled[4096];
+    DIR *d;
     struct dirent *e;
     struct message m;
     FILE *f;
     int size;
+    remove_messages(hWnd, 'd');
+    d = opendir(stub_dir());
     if (d == NULL)
         return -1;
     snprintf(prefix, sizeof prefix, "m%ld.", (long)hWnd);
@@ -318,18 +330,20 @@ int StubReceiveMessage(HWND hWnd, uint32_t *msg, intptr_t *wParam, intptr_t *dwD
     if (oldest[0] == '\0')
         return -1;
     snprintf(path, sizeof path, "%s/%s", stub_dir(), oldest);
-    f = fopen(path, "rb");
+    oldest[0] = 'd';
+    snprintf(handled, sizeof handled, "%s/%s", stub_dir(), oldest);
+    if (rename(path, handled) != 0)
+        return -1;
+    f = fopen(handled, "rb");
     if (f == NULL || fread(&m, sizeof m, 1, f) != 1) {
         if (f != NULL)
             fclose(f);
-        unlink(path);
         return -1;
     }
     size = m.cbData < bufferSize ? m.cbData : bufferSize;
     if (size > 0)
         size = (int)fread(buffer, 1, (size_t)size, f);
     fclose(f);
-    unlink(path);
     *msg = m.msg;
     *wParam = (intptr_t)m.wParam;
     *dwData = (intptr_t)m.dwData;
