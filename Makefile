@@ -1,6 +1,7 @@
 # Builds the three parts, the stand-ins in stubs/, the tests and the example into build/.
 BUILD := build
-XUNIT := $(HOME)/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
+PACKAGES = $(shell dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
+XUNIT = $(PACKAGES)xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
 XVFB := xvfb-run -a -s "-screen 0 1024x768x24"
 NATIVE := $(BUILD)/libuser32.so $(BUILD)/libCpcpLib.so
 
@@ -22,7 +23,8 @@ test: all
 
 example: $(NATIVE)
 	dotnet build example/Example.csproj -nologo -v quiet
-	cd $(BUILD) && $(XVFB) mono Example.exe $(ARGS)
+	$(if $(filter pensoft,$(ARGS)),mono $(BUILD)/SharpPen.exe --install)
+	$(XVFB) mono $(BUILD)/Example.exe $(ARGS)
 
 clean:
 	rm -rf $(BUILD) */obj */*/obj
