@@ -18,22 +18,28 @@ namespace Tests
     /// </summary>
     public sealed class PensoftFixture : IDisposable
     {
-        const string Root = @"SOFTWARE\SHARP\PenSoftware";
+        const string Sharp = @"SOFTWARE\SHARP";
+        const string Root = Sharp + @"\PenSoftware";
         readonly object installFolder;
-        readonly bool hadUserKey, hadExKey;
+        readonly bool hadMachineSharp, hadUserSharp, hadUserKey, hadExKey;
 
         public readonly string Folder = AppDomain.CurrentDomain.BaseDirectory;
         public string LogPath { get { return Path.Combine(Folder, "SharpPen.log"); } }
 
+        static bool Exists(RegistryKey hive, string path)
+        {
+            using (RegistryKey key = hive.OpenSubKey(path))
+                return key != null;
+        }
+
         public PensoftFixture()
         {
             Environment.SetEnvironmentVariable("USER32_STUB_DIR", Path.Combine(Path.GetTempPath(), "user32-tests-" + Guid.NewGuid().ToString("N")));
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Root))
-                installFolder = key == null ? null : key.GetValue("InstallFolder");
-            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(Root))
-                hadUserKey = key != null;
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Root + "Ex"))
-                hadExKey = key != null;
+            installFolder = Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + Root, "InstallFolder", null);
+            hadMachineSharp = Exists(Registry.LocalMachine, Sharp);
+            hadUserSharp = Exists(Registry.CurrentUser, Sharp);
+            hadUserKey = Exists(Registry.CurrentUser, Root);
+            hadExKey = Exists(Registry.LocalMachine, Root + "Ex");
             RunSharpPen("--install").WaitForExit();
         }
 
@@ -45,13 +51,21 @@ namespace Tests
         public void Dispose()
         {
             PensoftAPI.TerminatePensoft(true);
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Root))
+            if (!hadMachineSharp)
             {
-                if (installFolder == null) key.DeleteValue("InstallFolder", false);
-                else key.SetValue("InstallFolder", installFolder);
+                Registry.LocalMachine.DeleteSubKeyTree(Sharp, false);
             }
-            if (!hadUserKey) Registry.CurrentUser.DeleteSubKeyTree(Root, false);
-            if (!hadExKey) Registry.LocalMachine.DeleteSubKeyTree(Root + "Ex", false);
+            else
+            {
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Root))
+                {
+                    if (installFolder == null) key.DeleteValue("InstallFolder", false);
+                    else key.SetValue("InstallFolder", installFolder);
+                }
+                if (!hadExKey) Registry.LocalMachine.DeleteSubKeyTree(Root + "Ex", false);
+            }
+            if (!hadUserSharp) Registry.CurrentUser.DeleteSubKeyTree(Sharp, false);
+            else if (!hadUserKey) Registry.CurrentUser.DeleteSubKeyTree(Root, false);
         }
     }
 
@@ -206,32 +220,27 @@ namespace Tests
         {
             Assert.True(PensoftAPI.RegisterCustomSaveButton(SaveButton("test.a", "A")));
             Assert.True(PensoftAPI.RegisterCustomSaveButton(SaveButton("test.b", "B")));
-            try
-            {
-                Assert.True(PensoftAPI.IsCustomSaveButtonRegistered("test.a"));
-                Assert.Equal("test.a", Slot("SaveFile00", "CommandID"));
-                Assert.Equal("B", Slot("SaveFile01", "Title"));
-                Assert.Equal(1, Slot("SaveFile01", "SaveFormat"));
-                Assert.Equal(2, Slot("SaveFile01", "BoardType"));
-                Assert.Equal(1, Slot("SaveFile01", "Hide"));
+            Assert.True(PensoftAPI.IsCustomSaveButtonRegistered("test.a"));
+            Assert.Equal("test.a", Slot("SaveFile00", "CommandID"));
+            Assert.Equal("B", Slot("SaveFile01", "Title"));
+            Assert.Equal(1, Slot("SaveFile01", "SaveFormat"));
+            Assert.Equal(2, Slot("SaveFile01", "BoardType"));
+            Assert.Equal(1, Slot("SaveFile01", "Hide"));
 
-                Assert.True(PensoftAPI.RegisterCustomSaveButton(SaveButton("test.a", "A2")));
-                Assert.Equal("A2", Slot("SaveFile00", "Title"));
-                Assert.Null(Slot("SaveFile02", "CommandID"));
+            Assert.True(PensoftAPI.RegisterCustomSaveButton(SaveButton("test.a", "A2")));
+            Assert.Equal("A2", Slot("SaveFile00", "Title"));
+            Assert.Null(Slot("SaveFile02", "CommandID"));
 
-                Assert.True(PensoftAPI.UnregisterCustomSaveButton("test.a"));
-                Assert.False(PensoftAPI.IsCustomSaveButtonRegistered("test.a"));
-                Assert.Null(Slot("SaveFile00", "CommandID"));
-                Assert.False(PensoftAPI.UnregisterCustomSaveButton("test.a"));
+            Assert.True(PensoftAPI.UnregisterCustomSaveButton("test.a"));
+            Assert.False(PensoftAPI.IsCustomSaveButtonRegistered("test.a"));
+            Assert.Null(Slot("SaveFile00", "CommandID"));
+            Assert.False(PensoftAPI.UnregisterCustomSaveButton("test.a"));
+            Assert.True(PensoftAPI.RegisterCustomSaveButton(SaveButton("test.c", "C")));
+            Assert.Equal("test.c", Slot("SaveFile00", "CommandID"));
 
-                PensoftAPI.RegisterCustomSaveButton(SaveButton(null, "none"));
-                Assert.False(PensoftAPI.IsCustomSaveButtonRegistered(null));
-                Assert.False(PensoftAPI.IsCustomSaveButtonRegistered(""));
-            }
-            finally
-            {
-                Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\SHARP\PenSoftwareEx", false);
-            }
+            PensoftAPI.RegisterCustomSaveButton(SaveButton(null, "none"));
+            Assert.False(PensoftAPI.IsCustomSaveButtonRegistered(null));
+            Assert.False(PensoftAPI.IsCustomSaveButtonRegistered(""));
         }
 
         [Fact]
