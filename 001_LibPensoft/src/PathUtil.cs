@@ -4,7 +4,7 @@ using Microsoft.Win32;
 
 namespace LibPensoft
 {
-    public class PathUtil
+    class PathUtil
     {
         // HKEY_LOCAL_MACHINE の文字列値を取得
         public static string GetHKLMRegistory(string subKey, string valueName)
