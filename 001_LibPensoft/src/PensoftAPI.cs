@@ -540,8 +540,8 @@ namespace LibPensoft
                 keyRegRoot = Registry.LocalMachine.OpenSubKey(_pPensoftExRegRootHKLM);
                 string[] subKeys = keyRegRoot.GetSubKeyNames();
                 if (subKeys != null) {
-                    // Only keys whose names start with SaveFile, in any case as registry key names
-                    // are, are checked. The first one whose CommandID matches wins, so later
+                    // Only keys whose names start with SaveFile are checked, ignoring case as the
+                    // registry does. The first one whose CommandID matches wins, so later
                     // duplicates are never reached.
                     foreach (string subKeyNameCandidate in subKeys) {
                         if (subKeyNameCandidate.StartsWith("SaveFile", StringComparison.OrdinalIgnoreCase)) {
