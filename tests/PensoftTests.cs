@@ -13,33 +13,55 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Installs the SharpPen stand-in on a fresh window folder and puts the registry back as it
-    /// was found.
+    /// Installs the SharpPen stand-in on a fresh window folder, with no custom save buttons, and
+    /// puts the registry back as it was found.
     /// </summary>
     public sealed class PensoftFixture : IDisposable
     {
         const string Sharp = @"SOFTWARE\SHARP";
-        const string Root = Sharp + @"\PenSoftware";
-        readonly object installFolder;
-        readonly bool hadMachineSharp, hadUserSharp, hadUserKey, hadExKey;
+        readonly Action restore;
 
         public readonly string Folder = AppDomain.CurrentDomain.BaseDirectory;
         public string LogPath { get { return Path.Combine(Folder, "SharpPen.log"); } }
 
-        static bool Exists(RegistryKey hive, string path)
+        /// <summary>Returns what writes the key's values and subkeys, as they are now, into another key.</summary>
+        static Action<RegistryKey> Copy(RegistryKey key)
         {
+            Action<RegistryKey> write = target => { };
+            foreach (string name in key.GetValueNames())
+            {
+                object value = key.GetValue(name, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
+                RegistryValueKind kind = key.GetValueKind(name);
+                write += target => target.SetValue(name, value, kind);
+            }
+            foreach (string name in key.GetSubKeyNames())
+                using (RegistryKey subKey = key.OpenSubKey(name))
+                {
+                    Action<RegistryKey> writeSubKey = Copy(subKey);
+                    write += target => { using (RegistryKey targetSubKey = target.CreateSubKey(name)) writeSubKey(targetSubKey); };
+                }
+            return write;
+        }
+
+        /// <summary>Returns what puts the key back as it is now, or removes it when there is none.</summary>
+        static Action Keep(RegistryKey hive, string path)
+        {
+            Action<RegistryKey> write = null;
             using (RegistryKey key = hive.OpenSubKey(path))
-                return key != null;
+                if (key != null) write = Copy(key);
+            return () =>
+            {
+                hive.DeleteSubKeyTree(path, false);
+                if (write != null)
+                    using (RegistryKey key = hive.CreateSubKey(path)) write(key);
+            };
         }
 
         public PensoftFixture()
         {
             Environment.SetEnvironmentVariable("USER32_STUB_DIR", Path.Combine(Path.GetTempPath(), "user32-tests-" + Guid.NewGuid().ToString("N")));
-            installFolder = Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + Root, "InstallFolder", null);
-            hadMachineSharp = Exists(Registry.LocalMachine, Sharp);
-            hadUserSharp = Exists(Registry.CurrentUser, Sharp);
-            hadUserKey = Exists(Registry.CurrentUser, Root);
-            hadExKey = Exists(Registry.LocalMachine, Root + "Ex");
+            restore = Keep(Registry.LocalMachine, Sharp) + Keep(Registry.CurrentUser, Sharp);
+            Registry.LocalMachine.DeleteSubKeyTree(Sharp + @"\PenSoftwareEx", false);
             RunSharpPen("--install").WaitForExit();
         }
 
@@ -51,21 +73,7 @@ namespace Tests
         public void Dispose()
         {
             PensoftAPI.TerminatePensoft(true);
-            if (!hadMachineSharp)
-            {
-                Registry.LocalMachine.DeleteSubKeyTree(Sharp, false);
-            }
-            else
-            {
-                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Root))
-                {
-                    if (installFolder == null) key.DeleteValue("InstallFolder", false);
-                    else key.SetValue("InstallFolder", installFolder);
-                }
-                if (!hadExKey) Registry.LocalMachine.DeleteSubKeyTree(Root + "Ex", false);
-            }
-            if (!hadUserSharp) Registry.CurrentUser.DeleteSubKeyTree(Sharp, false);
-            else if (!hadUserKey) Registry.CurrentUser.DeleteSubKeyTree(Root, false);
+            restore();
         }
     }
 
