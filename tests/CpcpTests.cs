@@ -131,8 +131,11 @@ namespace Tests
                 Assert.Equal(CommChannelInfo.ETHERNET, result.commChannel.type);
                 Assert.Equal(address, result.commChannel.properties.addr);
 
+                // No application metadata at all gives the system values.
                 metadata = null;
-                Assert.Equal(Cpcp.CpcpError.CPCP_FAILURE, ErrorOf(() => cpcp.GetDeviceMetadata(cpcp.GetDeviceHandle())));
+                result = cpcp.GetDeviceMetadata(cpcp.GetDeviceHandle());
+                Assert.Equal(Environment.MachineName, result.deviceName);
+                Assert.Equal("CPCPDeviceType", result.deviceType);
             }
         }
 

@@ -171,6 +171,30 @@ namespace Tests
                 Assert.Equal(ScreenCommand.FULLSCREEN_FRAMENUMBER, full.Number);
                 AssertJpeg(full.Data);
             }
+
+            // A connection that drops while paused ends the sender, which closes the stream.
+            var dropped = new DroppedStream();
+            var sender = new ClientScreenSender(new CommandManager(new NetworkStreamWrap(dropped)));
+            sender.Init();
+            sender.PuaseSendScreens(true);
+            Assert.True(dropped.Closed.WaitOne(5000));
+            sender.Shutdown();
+        }
+
+        /// <summary>
+        /// A connection that has dropped: every write fails.
+        /// </summary>
+        sealed class DroppedStream : MemoryStream
+        {
+            public readonly ManualResetEvent Closed = new ManualResetEvent(false);
+
+            public override void Write(byte[] buffer, int offset, int count) { throw new IOException("connection dropped"); }
+
+            protected override void Dispose(bool disposing)
+            {
+                Closed.Set();
+                base.Dispose(disposing);
+            }
         }
 
         [Fact]
@@ -197,9 +221,9 @@ namespace Tests
         [Fact]
         public void ViewersAreRemovedAndDisconnected()
         {
+            object shotter = PrivateField(manager, "Shotter");
             using (var leaving = new Viewer(listener, manager))
             {
-                object shotter = PrivateField(manager, "Shotter");
                 Assert.NotNull(PrivateField(shotter, "Current"));
                 leaving.Socket.Close();
                 for (int i = 0; i < 100 && !leaving.Client.IsClosed; i++) Thread.Sleep(100);
@@ -219,6 +243,10 @@ namespace Tests
                 Assert.True(second.ReadsEndOfStream());
                 Assert.Null(manager.LookupClient(c => true));
             }
+
+            // Enabling capture with no viewer joined does not start it.
+            manager.Enabled = true;
+            Assert.Null(PrivateField(shotter, "Current"));
         }
 
         /// <summary>

@@ -395,7 +395,7 @@ namespace LibPensoft
                 return true;
             }
             else {
-                hWndPSTool = IntPtr.Zero;
+                hWndPSTool = hWndPSToolSub;
                 return false;
             }
         }

@@ -183,8 +183,15 @@ namespace LibRds
                 if (value)
                 {
                     // Unpausing must come before SendFullScreen, which drops the block while a
-                    // pause is requested.
-                    StartShotter();
+                    // pause is requested. Capture starts only with viewers and when not running.
+                    lock (Clients)
+                    {
+                        if (Clients.Count > 0 && !ShotterEnabled)
+                        {
+                            StartShotter();
+                        }
+                        ShotterEnabled = value;
+                    }
                     ScreenBlock screenBlock = Shotter.GetCurrentFullScreenBlock();
                     if (screenBlock != null)
                     {

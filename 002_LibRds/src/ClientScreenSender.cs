@@ -238,8 +238,16 @@ namespace LibRds
                 if (SenderThreadPauseRequest)
                 {
                     // While paused, a pause frame goes out on every wake. A rate of 0 makes
-                    // ClientManager skip this viewer.
-                    SendPauseScreen();
+                    // ClientManager skip this viewer. A send failure ends the loop.
+                    try
+                    {
+                        SendPauseScreen();
+                    }
+                    catch (Exception e)
+                    {
+                        Log.Verbose("ScreenSender " + e.Message);
+                        SenderThreadExitRequest = true;
+                    }
                     SendScreenRate = 0;
                     continue;
                 }

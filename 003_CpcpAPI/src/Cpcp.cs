@@ -865,6 +865,7 @@ namespace CpcpAPI
             // an exception.
             if (cpcpError == CpcpError.CPCP_FIND_DEVICE_NOT_MATCHED)
             {
+                FreeNativeMemory(strDeviceType);
                 return null;
             }
 
@@ -1406,13 +1407,14 @@ namespace CpcpAPI
 
         /// <summary>
         /// Called by the library when it needs this device's metadata. Application values win field
-        /// by field, and a null or empty application value falls back to what the OS reports. Every
+        /// by field, and a null or empty application value falls back to what the OS reports, as do
+        /// all values when there is no callback or it returns null. Every
         /// path returns an error code rather than throwing, so no exception travels back into
         /// native code.
         /// </summary>
         CpcpError RetrieveDeviceMetadataCInterface( IntPtr deviceMetadata )
         {
-            ProvidedDeviceMetadata appProvidedMetadata = null;
+            ProvidedDeviceMetadata appProvidedMetadata = new ProvidedDeviceMetadata();
             ProvidedDeviceMetadata systemMetadata =null;
             
 
@@ -1425,7 +1427,7 @@ namespace CpcpAPI
                 if (m_RetrieveDeviceMetadata != null)
                 {
                     //Invoke callback
-                    appProvidedMetadata = m_RetrieveDeviceMetadata();
+                    appProvidedMetadata = m_RetrieveDeviceMetadata() ?? appProvidedMetadata;
 
                     if(!IsValidMetadata(appProvidedMetadata))
                     {
@@ -1680,6 +1682,7 @@ namespace CpcpAPI
 
                 sendBuffer = m_ReceiveData(senderHandle,metadata,nativeReceiveBuffer);
 
+                cpcpError = CpcpError.CPCP_SUCCESS;
                 if (sendBuffer != null)
                 {
                     // The reply is staged in a temporary CoTaskMem block and handed to
@@ -1692,10 +1695,9 @@ namespace CpcpAPI
                     Marshal.FreeCoTaskMem(pNativeSendBuffer);
                 }
 
-                cpcpError = CpcpError.CPCP_SUCCESS;
                 // The length is written through the library's pointer. It stays 0 when the
-                // application returns null.
-                Marshal.WriteInt32(responseBufferLength, sendBufferLength);
+                // application returns null or the copy fails.
+                Marshal.WriteInt32(responseBufferLength, cpcpError == CpcpError.CPCP_SUCCESS ? sendBufferLength : 0);
             }
             catch
             {
