@@ -176,7 +176,7 @@ namespace Tests
             var dropped = new DroppedStream();
             var sender = new ClientScreenSender(new CommandManager(new NetworkStreamWrap(dropped)));
             sender.Init();
-            sender.PuaseSendScreens(true);
+            sender.PauseSendScreens(true);
             Assert.True(dropped.Closed.WaitOne(5000));
             sender.Shutdown();
         }

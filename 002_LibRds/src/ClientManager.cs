@@ -1,5 +1,4 @@
 using System;
-using LibRds;
 using LibRds.net;
 
 namespace LibRds
@@ -83,7 +82,7 @@ namespace LibRds
             FpsCheckUserCount = 0;
             FpsCurrentBandWidth = 0;
             FpsMinimumBandWidth = 0;
-            ImageScaleForBandWidth = 1.0;
+            ImageScaleForBandWidth = IMAGE_SCALE_FOR_BANDWIDTH_MAX;
             Shotter.Start(this.OnScreenBlockUpdated);
         }
 
@@ -126,7 +125,7 @@ namespace LibRds
                 {
                     // With capture disabled, the viewer is paused instead, so it receives pause
                     // frames rather than nothing.
-                    client.ScrSender.PuaseSendScreens(true);
+                    client.ScrSender.PauseSendScreens(true);
                 }
             }
 
@@ -201,7 +200,7 @@ namespace LibRds
                             {
                                 if (client.Available)
                                 {
-                                    client.ScrSender.PuaseSendScreens(false);
+                                    client.ScrSender.PauseSendScreens(false);
                                     client.ScrSender.SendFullScreen(screenBlock);
                                 }
                             }
@@ -217,7 +216,7 @@ namespace LibRds
                         {
                             if (client.Available)
                             {
-                                client.ScrSender.PuaseSendScreens(true);
+                                client.ScrSender.PauseSendScreens(true);
                             }
                         }
                     }

@@ -75,15 +75,13 @@ namespace LibRds
                 imageData = isLowQuality ? block.LowQualityImageData : block.ImageData;
             }
 
-            var command = new LibRds.command.ScreenCommand(blockNumber, posX, posY, width, height, imageData);
-            CmdManager.Send(command);
+            CmdManager.Send(new ScreenCommand(blockNumber, posX, posY, width, height, imageData));
             return imageData == null ? 0 : imageData.Length;
         }
 
         void SendPauseScreen()
         {
-            var command = new LibRds.command.ScreenCommand(ScreenCommand.PAUSE_FRAMENUMBER);
-            CmdManager.Send(command);
+            CmdManager.Send(new ScreenCommand(ScreenCommand.PAUSE_FRAMENUMBER));
         }
 
         /// <summary>
@@ -193,7 +191,7 @@ namespace LibRds
             SenderEvent.Set();
         }
 
-        public void PuaseSendScreens(Boolean paused)
+        public void PauseSendScreens(Boolean paused)
         {
             if (SenderThreadExitRequest)
             {
@@ -219,15 +217,14 @@ namespace LibRds
 
             Boolean sendLowQuality = false;
             long qualityJudgementTotalTicks = 0;
-            int qaulityJudgementCount = 0;
+            int qualityJudgementCount = 0;
 
             long curSenderJudgementTicks = DateTime.Now.Ticks;
             int curSenderFPS = 0;
 
             while (SenderThreadExitRequest == false)
             {
-                DateTime waitStart = DateTime.Now;
-                long waitStartTicks = waitStart.Ticks;
+                long waitStartTicks = DateTime.Now.Ticks;
                 // The thread wakes at least once a second, even with nothing new, so pause frames
                 // repeat and the rate keeps updating.
                 Boolean waitExpired = (!SenderEvent.WaitOne(1000));
@@ -251,8 +248,7 @@ namespace LibRds
                     SendScreenRate = 0;
                     continue;
                 }
-                DateTime waitFinish = DateTime.Now;
-                long waitEndTicks = waitFinish.Ticks;
+                long waitEndTicks = DateTime.Now.Ticks;
                 
                 long waitTicks = waitEndTicks - waitStartTicks;
 
@@ -261,7 +257,7 @@ namespace LibRds
                 if (waitTicks > CLEAR_LOW_QUALITY_TICKS)
                 {
                     qualityJudgementTotalTicks = 0;
-                    qaulityJudgementCount = 0;
+                    qualityJudgementCount = 0;
                     sendLowQuality = false;
                 }
 
@@ -296,7 +292,7 @@ namespace LibRds
                 {
                     // Every 10 frames, low-quality data is chosen if those frames took over 2 s in
                     // total, that is, 200 ms each on average.
-                    if (qaulityJudgementCount >= QUALITY_JUDGEMENT_COUNT)
+                    if (qualityJudgementCount >= QUALITY_JUDGEMENT_COUNT)
                     {
                         if (qualityJudgementTotalTicks > QUALITY_JUDGEMENT_TICKS)
                         {
@@ -307,7 +303,7 @@ namespace LibRds
                             sendLowQuality = false;
                         }
                         qualityJudgementTotalTicks = 0;
-                        qaulityJudgementCount = 0;
+                        qualityJudgementCount = 0;
                     }
 
                     try
@@ -328,7 +324,7 @@ namespace LibRds
 
                         long sendFinishedTicks = DateTime.Now.Ticks;
                         qualityJudgementTotalTicks += (sendFinishedTicks - sendStartTicks);
-                        ++qaulityJudgementCount;
+                        ++qualityJudgementCount;
                     }
                     catch (IOException ie)
                     {

@@ -20,12 +20,12 @@ namespace LibRds
             LowQualityImageData = null;
         }
 
-        public ScreenBlock(int blockNumber, Rectangle rect, byte[] imageData, byte[] logQualityImageData)
+        public ScreenBlock(int blockNumber, Rectangle rect, byte[] imageData, byte[] lowQualityImageData)
         {
             BlockNumber = blockNumber;
             BlockRect = rect;
             ImageData = imageData;
-            LowQualityImageData = logQualityImageData;
+            LowQualityImageData = lowQualityImageData;
         }
 
         /// <summary>
