@@ -355,7 +355,7 @@ namespace CpcpAPI
         private FoundDevice_f m_FoundDeviceCInterface;
         private ReceiveDataCInterface_f m_ReceiveDataCInterface;
         private ReceiveFile_f m_ReceiveFileCInterface;
-        private ReceiveFileStatus_f m_ReceiveFileSTatusCInterface;
+        private ReceiveFileStatus_f m_ReceiveFileStatusCInterface;
         private SendFileAsyncStatus_f m_SendFileAsyncStatusCInterface;
         
 
@@ -370,12 +370,12 @@ namespace CpcpAPI
         #region API 
 
         /// <summary>
-        /// Used for both device and application registration. returnedHandl receives an ANSI handle
+        /// Used for both device and application registration. returnedHandle receives an ANSI handle
         /// string read with PtrToStringAnsi.
         /// </summary>
         [DllImport("CpcpLib.dll",
             CallingConvention = CallingConvention.Cdecl)]
-        private static extern CpcpError CamInitializeCs(Cpcp_Init_t initParams, string handle, ref IntPtr returnedHandl);
+        private static extern CpcpError CamInitializeCs(Cpcp_Init_t initParams, string handle, ref IntPtr returnedHandle);
 
 
         [DllImport("CpcpLib.dll",
@@ -428,7 +428,7 @@ namespace CpcpAPI
         private static extern void CamFreeApplicationListCs([MarshalAs(UnmanagedType.SysInt)] IntPtr applicationList, int applicationListSize);
 
         [DllImport("CpcpLib.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern CpcpError CamSendFile(string handle, string destinationHandle, IntPtr metadata, IntPtr filename, uint filesize, int blocking, ref uint indentifier);
+        private static extern CpcpError CamSendFile(string handle, string destinationHandle, IntPtr metadata, IntPtr filename, uint filesize, int blocking, ref uint identifier);
 
 
         [DllImport("CpcpLib.dll", CallingConvention = CallingConvention.Cdecl)]
@@ -638,8 +638,8 @@ namespace CpcpAPI
             initParams.receiveDataCB = m_ReceiveDataCInterface;
             m_ReceiveFileCInterface = callbacks.receiveFileCallback != null ? new ReceiveFile_f(ReceiveFileCInterface) : null;
             initParams.receiveFileCB = m_ReceiveFileCInterface;
-            m_ReceiveFileSTatusCInterface = callbacks.receiveFileStatusCallback != null ? new ReceiveFileStatus_f(ReceiveFileStatusCInterface) : null;
-            initParams.receiveFileStatusCB = m_ReceiveFileSTatusCInterface;
+            m_ReceiveFileStatusCInterface = callbacks.receiveFileStatusCallback != null ? new ReceiveFileStatus_f(ReceiveFileStatusCInterface) : null;
+            initParams.receiveFileStatusCB = m_ReceiveFileStatusCInterface;
             m_SendFileAsyncStatusCInterface = callbacks.sendFileAsyncStatusCallback != null ? new SendFileAsyncStatus_f(SendFileAsyncStatusCInterface) : null;
             initParams.sendFileAsyncStatusCB = m_SendFileAsyncStatusCInterface;
 
@@ -1120,14 +1120,14 @@ namespace CpcpAPI
 
             // Do the actual work
             CpcpError cpcpError;
-            uint indentifier = 0;
+            uint identifier = 0;
             System.IO.FileInfo fileInfo = new System.IO.FileInfo(filename);
 
             IntPtr strMetadata  = CopyToNative(metadata);
             IntPtr strFileName =CopyToNative(filename);
             // Size goes in whole kilobytes, rounded down: a 1500-byte file is passed as 1, a
             // 1023-byte file as 0. The 1 selects the blocking mode named in the summary.
-            cpcpError = CamSendFile(m_Handle, destinationHandle, strMetadata, strFileName, (uint) (fileInfo.Length / 1024), 1, ref indentifier);
+            cpcpError = CamSendFile(m_Handle, destinationHandle, strMetadata, strFileName, (uint) (fileInfo.Length / 1024), 1, ref identifier);
             FreeNativeMemory( strMetadata);
             FreeNativeMemory( strFileName);
             
@@ -1180,16 +1180,15 @@ namespace CpcpAPI
             }
 
             // Do the actual work
-            FileDescription fileDescription = null;
             CpcpError cpcpError = CpcpError.CPCP_SUCCESS;
-            uint indentifier = 0;
+            uint identifier = 0;
             System.IO.FileInfo fileInfo = new System.IO.FileInfo(filename);
 
             IntPtr strMetadata = CopyToNative(metadata);
             IntPtr strFilename = CopyToNative(filename);
             // Same call as SendFile with blocking set to 0. The identifier written back here is
             // how GetFileStatus, CancelSendFile and the status callback refer to this transfer.
-            cpcpError = CamSendFile(m_Handle, destinationHandle, strMetadata, strFilename, (uint)(fileInfo.Length / 1024), 0, ref indentifier);
+            cpcpError = CamSendFile(m_Handle, destinationHandle, strMetadata, strFilename, (uint)(fileInfo.Length / 1024), 0, ref identifier);
             FreeNativeMemory(strMetadata);
             FreeNativeMemory(strFilename);
 
@@ -1201,8 +1200,7 @@ namespace CpcpAPI
 
             // The description carries the same rounded-down kilobyte size that was passed to the
             // library.
-            fileDescription = new FileDescription(indentifier, filename, (uint)(fileInfo.Length / 1024));
-            return fileDescription;
+            return new FileDescription(identifier, filename, (uint)(fileInfo.Length / 1024));
         }
 
 
@@ -1234,8 +1232,7 @@ namespace CpcpAPI
 
             Cpcp_FileStatusInfo_t cFileStatusInfo = (Cpcp_FileStatusInfo_t)Marshal.PtrToStructure(pStatusInfo, typeof(Cpcp_FileStatusInfo_t));
             FileStatusInfo statusInfo = new FileStatusInfo();
-            string temp = CopyToManaged( cFileStatusInfo.filename);
-            statusInfo.info = new FileDescription(cFileStatusInfo.identifier, temp, cFileStatusInfo.filesize);
+            statusInfo.info = new FileDescription(cFileStatusInfo.identifier, CopyToManaged(cFileStatusInfo.filename), cFileStatusInfo.filesize);
             statusInfo.kBytesTransferred = cFileStatusInfo.kBytesTransferred;
             statusInfo.status = cFileStatusInfo.status;
             
@@ -1270,8 +1267,7 @@ namespace CpcpAPI
             {
                 Cpcp_FileStatusInfo_t cFileStatusInfo = (Cpcp_FileStatusInfo_t)Marshal.PtrToStructure(pStatusInfo, typeof(Cpcp_FileStatusInfo_t));
                 statusInfo = new FileStatusInfo();
-                string temp = CopyToManaged( cFileStatusInfo.filename);
-                statusInfo.info = new FileDescription(cFileStatusInfo.identifier, temp, cFileStatusInfo.filesize);
+                statusInfo.info = new FileDescription(cFileStatusInfo.identifier, CopyToManaged(cFileStatusInfo.filename), cFileStatusInfo.filesize);
                 statusInfo.kBytesTransferred = cFileStatusInfo.kBytesTransferred;
                 statusInfo.status = cFileStatusInfo.status;
             }
@@ -1350,8 +1346,7 @@ namespace CpcpAPI
                     // plus the handle string, which marshals as a char pointer. That is 12 bytes
                     // per entry in a 32-bit process and 24 in a 64-bit one. With three entries on
                     // 64-bit, the reads start at offsets 0, 24 and 48.
-                    int step= Marshal.SizeOf(cur);
-                    p += step;
+                    p += Marshal.SizeOf(cur);
                 }
 
                 // Every name, type and handle has been copied into managed strings above, so the
@@ -1785,8 +1780,7 @@ namespace CpcpAPI
                 string metadata = CopyToManaged(pMetadata);
                 string receiveFilename = CopyToManaged(pReceiveFilename);
 
-                FileDescription filDescription = new FileDescription(identifier, receiveFilename, filesize);
-                SaveFileInfo info = m_ReceiveFile(senderHandle, metadata, filDescription);
+                SaveFileInfo info = m_ReceiveFile(senderHandle, metadata, new FileDescription(identifier, receiveFilename, filesize));
 
                 //Check that file is accessible
                 try

@@ -46,8 +46,7 @@ namespace CpcpAPI {
         /// the others leave the enum default.
         /// </summary>
         public CpcpException(ExceptionArgs excArgs) {
-            string type = excArgs.errorType.ToString();
-            message = type + " -- " + excArgs.errorDetail;
+            message = excArgs.errorType.ToString() + " -- " + excArgs.errorDetail;
             errorType = excArgs.errorType;
         }
 
