@@ -123,29 +123,29 @@ namespace LibPensoft
             /// Type, size and color use separate bit ranges so that PensoftPenType can OR them into
             /// one option word.
             /// </summary>
-            eNormalPen = unchecked((int)0x00000000),
+            eNormalPen = 0x00000000,
             eTransparentPen = unchecked((int)0x80000000),
         }
 
         // Pensoft Pen Size
         public enum ePensoftControlPenSize
         {
-            eUltraThinLine = unchecked((int)0x00000000),
-            eThinLine = unchecked((int)0x00010000),
-            eNormalLine = unchecked((int)0x00020000),
-            eBoldLine = unchecked((int)0x00030000),
-            eUltraBoldLine = unchecked((int)0x00040000),
+            eUltraThinLine = 0x00000000,
+            eThinLine = 0x00010000,
+            eNormalLine = 0x00020000,
+            eBoldLine = 0x00030000,
+            eUltraBoldLine = 0x00040000,
         }
 
         // Pensoft Pen Color
         public enum ePensoftControlPenColor
         {
-            eBlack = unchecked((int)0x000000),
-            eRed = unchecked((int)0x000001),
-            eBlue = unchecked((int)0x000002),
-            eGreen = unchecked((int)0x000003),
-            eYellow = unchecked((int)0x000004),
-            eWhite = unchecked((int)0x000005),
+            eBlack = 0x000000,
+            eRed = 0x000001,
+            eBlue = 0x000002,
+            eGreen = 0x000003,
+            eYellow = 0x000004,
+            eWhite = 0x000005,
         }
 
         // Custom Save Button Save Mode
@@ -339,9 +339,7 @@ namespace LibPensoft
         //  Pensoftのツールバーウィンドウを検索
         public static IntPtr FindPensoftToolbarWindow()
         {
-            IntPtr hWnd = User32.FindWindow(_pPensoftToolbarClassName, null);
-
-            return hWnd;
+            return User32.FindWindow(_pPensoftToolbarClassName, null);
         }
 
         // Pensoft動作中の調査
@@ -369,10 +367,7 @@ namespace LibPensoft
         //  PSToolのウィンドウを検索
         public static IntPtr FindPSToolWindow()
         {
-            string className = _pPSToolbarClassName;
-            IntPtr hWnd = User32.FindWindow(className, null);
-
-            return hWnd;
+            return User32.FindWindow(_pPSToolbarClassName, null);
         }
 
         // PSTool動作中の調査
@@ -966,9 +961,7 @@ namespace LibPensoft
         {
             // Type (bit 31), size (bits 16-18) and color (bits 0-2) occupy separate bits, so OR
             // merges them without overlap. Transparent, bold and red gives 0x80030001.
-            uint penType = (uint)type | (uint)size | (uint)color;
-
-            return penType;
+            return (uint)type | (uint)size | (uint)color;
         }
 
         // PensoftのCustomPenParameterをenumと値から取得
@@ -977,9 +970,7 @@ namespace LibPensoft
             // Layout is size in bits 24-31, blue 16-23, green 8-15 and red 0-7, with the type flag
             // ORed on top. Bit 31 is shared by the transparent flag and the size byte, so a size
             // of 128 or more also sets it. Normal pen, size 3, red 255 gives 0x030000FF.
-            uint customPenType = (uint)type | ((uint)size << 24) | ((uint)blue << 16) | ((uint)green << 8) | (uint)red;
-
-            return customPenType;
+            return (uint)type | ((uint)size << 24) | ((uint)blue << 16) | ((uint)green << 8) | (uint)red;
         }
         #endregion
 
